@@ -19,25 +19,25 @@ namespace JALTENOR_Astrometrica_Launcher
             {
                 //variable to store the MPCORB.DAT File Location
                 string WorkingDirectory = Directory.GetCurrentDirectory();
-                string MPCORBLocation = WorkingDirectory + "\\Catalogs\\MPCORB.DAT";
+                string MPCORBLocation = Path.Combine(WorkingDirectory, "Catalogs", "MPCORB.DAT");
                 //default the last updated date for MPCORB.DAT
                 DateTime LastUpdated = DateTime.Now.AddDays(-10);
 
                 //Download location for download file, it is a zipped file so it unzips it gets saved as MPCORB.DAT
-                string DownloadLocation = WorkingDirectory + "\\MPCORB.DAT.gz";
-                string MPCORBURL = "https://www.minorplanetcenter.net/iau/MPCORB/MPCORB.DAT.gz";
-                string Astrometrica = WorkingDirectory + "\\Astrometrica.exe";
+                string DownloadLocation = Path.Combine(WorkingDirectory, "MPCORB.DAT.gz");
+                string MPCORBURL = Environment.GetEnvironmentVariable("MPCORB_URL") ?? "https://www.minorplanetcenter.net/iau/MPCORB/MPCORB.DAT.gz";
+                string Astrometrica = Path.Combine(WorkingDirectory, "Astrometrica.exe");
 
                 //local settings folder for program data
-                string LocalSettingsFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Astrometrica";
+                string LocalSettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Astrometrica");
                 //URL for the manifest file containing list of files details for update checking
                 //expects comma seperated value in format <filename>,<date of update>
                 //for this program date format is d/M/yyyy
-                string ManifestURL = "https://files.example/content/distributables/astrometrica/manifest.txt";
+                string ManifestURL = Environment.GetEnvironmentVariable("MANIFEST_URL") ?? "https://files.example/content/distributables/astrometrica/manifest.txt";
                 //base url for updating files, all files are assumed to be in the same directory so only the base url needs to be defined
                 //the program will combine the string with the file location from the manifest
                 //known issue this assumes all files are at the root level of the web server, so if someone creates folders on rhe server in the future that will break
-                string UpdateFilesURLBase = "https://files.example/content/distributables/astrometrica/";
+                string UpdateFilesURLBase = Environment.GetEnvironmentVariable("UPDATE_FILES_URL_BASE") ?? "https://files.example/content/distributables/astrometrica/";
 
                 //creates the default settings folder in the AppData Local directory under Astrometrica if it doesnt exist
                 if (!Directory.Exists(LocalSettingsFolder))
@@ -60,7 +60,7 @@ namespace JALTENOR_Astrometrica_Launcher
                 //check if MPCORB.DAT is updated
                 if (dayssinceupdated.Days > 2)
                 {
-                    Console.WriteLine("MPCORB out of date, downloading update from https://www.minorplanetcenter.net/iau/MPCORB/MPCORB.DAT.gz");
+                    Console.WriteLine("MPCORB out of date, downloading update from " + MPCORBURL);
                     //downnload update from specified URL
                     using (var client = new HttpClient())
                     {
