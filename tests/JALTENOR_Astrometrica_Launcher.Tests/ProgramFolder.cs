@@ -17,15 +17,16 @@ namespace JALTENOR_Astrometrica_Launcher.Tests
         readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         public string Folder => Path.Combine(Root, "program");
         public string Served => Path.Combine(Root, "served");
-        public string SettingsFolder => Path.Combine(Root, "local", "Astrometrica");
+        //the local application data folder (XDG_DATA_HOME), which a user's machine already has
+        string LocalData => Path.Combine(Root, "local");
+        public string SettingsFolder => Path.Combine(LocalData, "Astrometrica");
         public string CatalogFile => Path.Combine(Folder, "Catalogs", "MPCORB.DAT");
 
         public ProgramFolder(string manifest)
         {
             Directory.CreateDirectory(Path.Combine(Folder, "Catalogs"));
             Directory.CreateDirectory(Served);
-            //the local application data folder, which a user's machine already has
-            Directory.CreateDirectory(Path.Combine(Root, "local"));
+            Directory.CreateDirectory(LocalData);
             File.Copy(Path.Combine(StubsFolder(), "Astrometrica.exe"), Path.Combine(Folder, "Astrometrica.exe"));
             using (var gzip = new GZipStream(File.Create(Path.Combine(Served, "MPCORB.DAT.gz")), CompressionLevel.Optimal))
             {
@@ -60,7 +61,7 @@ namespace JALTENOR_Astrometrica_Launcher.Tests
                 start.Environment["MPCORB_URL"] = url + "MPCORB.DAT.gz";
                 start.Environment["MANIFEST_URL"] = url + "manifest.txt";
                 start.Environment["UPDATE_FILES_URL_BASE"] = url;
-                start.Environment["XDG_DATA_HOME"] = Path.Combine(Root, "local");
+                start.Environment["XDG_DATA_HOME"] = LocalData;
                 using (var launcher = Process.Start(start))
                 {
                     launcher.StandardInput.Close();
